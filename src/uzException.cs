@@ -1,0 +1,41 @@
+using System;
+
+namespace velririo
+{
+  /// <summary>
+  /// A velririo exception
+  /// </summary>
+  [ Serializable() ]
+  public class uzException : System.Exception
+  {
+    public uzException()
+        : base()
+    {
+
+    }
+
+    public uzException(string message)
+        : base( message )
+    {
+
+    }
+
+    /// <summary>
+    /// Passes a null message, so Message falls back to the default text from System.Exception.
+    /// </summary>
+    public uzException(System.Exception innerException)
+        : base(null, innerException)
+    {
+
+    }
+
+    public uzException(string message, System.Exception innerException)
+        : base(message,innerException)
+    {
+
+    }
+
+
+
+  }
+}

@@ -1,0 +1,638 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.IO;
+using System.Reflection;
+
+namespace velririo
+{
+	public class uzCTcpClientAsync
+	{
+		public delegate void EndCallback(object parameter);
+
+		private TcpClient client;
+		private int recvSize;
+		private int recvOffset;
+		private bool isSendable = true;
+		private bool isReceivable = true;
+		private EndCallback recvCallback;
+		private object recvParam;
+
+		public void RegisterClient(TcpClient Client)
+		{
+			this.client = Client;
+		}
+
+		public void ConnectToServer(String IpAddress, int Port)
+		{
+			this.client = new TcpClient();
+			this.client.Connect(IpAddress, Port);
+		}
+
+
+		public void BeginSend(byte[] Data, int Offset, int Size)
+		{
+			// Only one write may be outstanding; a call made while one is pending is dropped
+			// without notice, not queued.
+			if (this.isSendable)
+			{
+				this.client.GetStream().BeginWrite(Data, Offset, Size, new AsyncCallback(this._endSend), Offset);
+				this.isSendable = false;
+			}
+		}
+
+		private void _endSend(IAsyncResult result)
+		{
+			this.client.GetStream().EndWrite(result);
+			this.isSendable = true;
+		}
+
+		public void BeginReceive(byte[] Data, int Offset, int Size, EndCallback endRecvCallback, object Parameter)
+		{
+			if (this.isReceivable)
+			{
+				this.recvSize = Size;
+				this.recvOffset = Offset;
+				this.recvCallback = endRecvCallback;
+				this.recvParam = Parameter;
+
+				// While a receive is pending, later BeginReceive calls are ignored and do not
+				// replace the stored size, offset or callback.
+				this.isReceivable = false;
+				this.client.GetStream().BeginRead(Data, Offset, Size, new AsyncCallback(this._endRecv), Data);
+			}
+		}
+
+		private void _endRecv(IAsyncResult result)
+		{
+			int p = this.client.GetStream().EndRead(result);
+
+			// EndRead may return fewer bytes than requested, so the read is reissued for the
+			// remainder; the user callback runs only once all Size bytes have arrived. For
+			// example, Size 100 with 40 read gives offset +40 and a remaining size of 60.
+			if (this.recvSize != p)
+			{
+				byte[] buf = (byte[])result.AsyncState;
+				this.recvOffset = this.recvOffset + p;
+				this.recvSize = this.recvSize - p;
+
+				// The buffer travels as the async state, so every continuation writes into the
+				// same array that was passed to BeginReceive.
+				this.client.GetStream().BeginRead(buf, this.recvOffset, this.recvSize, new AsyncCallback(this._endRecv), buf);
+				return;
+			}
+
+			this.recvCallback(this.recvParam);
+			// The flag is cleared only after the callback returns, so a BeginReceive called from
+			// inside the callback is ignored.
+			this.isReceivable = true;
+		}
+	}
+
+	public class uzSingleton<T> where T : class
+	{
+		private static object _lock = new object();
+		private static T _instance;
+
+		private uzSingleton() {}
+
+		public static T Instance
+		{
+			get
+			{
+				// Double-checked locking: the outer test skips the lock once an instance exists,
+				// and the inner test stops two threads that both passed the outer test from
+				// building two instances.
+				if (null == _instance)
+				{
+					lock (_lock)
+					{
+						if (null == _instance)
+						{
+							ConstructorInfo constructorInfo = null;
+
+							try
+							{
+								constructorInfo = typeof(T).GetConstructor(BindingFlags.Instance | BindingFlags.NonPublic, null, new Type[0], null);
+							}
+							catch (Exception e)
+							{
+								throw new uzException(e);
+							}
+
+							// Only a parameterless private or protected constructor is accepted;
+							// an internal one is rejected just like a missing one.
+							if (null == constructorInfo || true == constructorInfo.IsAssembly)
+							{
+								throw new uzException(string.Format("A private or protected constructor is missing for '{0}'.", typeof(T).Name));
+							}
+
+							_instance = (T)constructorInfo.Invoke(null);
+						}
+					}
+				}
+
+				return _instance;
+			}
+		}
+	}
+
+	public class uzCTcpListenerAsync
+	{
+		public delegate void EndCallback(object parameter);
+
+		private TcpListener listener;
+		private EndCallback endCallback;
+
+		public int Open(int Port)
+		{
+			// With Port 0 the system picks the port, so the returned value is the one to publish
+			// to clients.
+			this.listener = new TcpListener(System.Net.IPAddress.Any, Port);
+			this.listener.Start();
+
+			IPEndPoint endPoint = (IPEndPoint)this.listener.LocalEndpoint;
+			int nPort = endPoint.Port;
+			return nPort;
+		}
+		public void BeginAcceptTcpClient(EndCallback asyncEndCallback)
+		{
+			this.listener.BeginAcceptTcpClient(new AsyncCallback(this._endCallback), listener);
+			// The callback is stored after the accept is started, so a connection accepted at once
+			// could reach _endCallback before endCallback is set.
+			this.endCallback = asyncEndCallback;
+		}
+		private void _endCallback(IAsyncResult result)
+		{
+			TcpClient client = this.listener.EndAcceptTcpClient(result);
+
+			uzCTcpClientAsync syncClient = new uzCTcpClientAsync();
+			syncClient.RegisterClient(client);
+
+			// Accepts one connection only; BeginAcceptTcpClient must be called again to take the
+			// next one.
+			this.endCallback(syncClient);
+		}
+	}
+
+	public class uzCTcpClientSync
+	{
+		private TcpClient client;
+
+		byte[] DataBuffer;
+		public string errorMessage;
+
+		public uzCTcpClientSync()
+		{
+			this.client = null;
+		}
+		public void RegisterClient(TcpClient Client)
+		{
+			this.client = Client;
+		}
+		public void ConnectToServer(String IpAddress, int Port)
+		{
+			this.client = new TcpClient();
+			this.client.Connect(IpAddress, Port);
+		}
+		public int SendData(byte[] Data, int Offset, int Size)
+		{
+			if (null != this.client)
+			{
+				try
+				{
+					this.client.GetStream().Write(Data, Offset, Size);
+				}
+				catch (System.IO.IOException e)
+				{
+					// On an IO error the connection is dropped, so later sends return 0; this call
+					// still reports Size.
+					this.client = null;
+					e.ToString();
+				}
+				return Size;
+			}
+
+			return 0;
+		}
+
+		public void Receive(byte[] Data, int Offset, int Size)
+		{
+			Socket socket = this.client.Client;
+			System.Net.Sockets.NetworkStream ns = this.client.GetStream();
+
+			// Takes only what socket.Available reports, so when nothing has arrived it reads zero
+			// bytes and spins until data comes.
+			while (ns.CanRead && Size != 0)
+			{
+				int availSize = socket.Available;
+
+				if (availSize < Size)
+				{
+					ns.Read(Data, Offset, availSize);
+					Offset += availSize;
+					Size -= availSize;
+				}
+				else
+				{
+					ns.Read(Data, Offset, Size);
+					Size = 0;
+				}
+			}
+		}
+	}
+
+	public class uzException : Exception
+	{
+		public uzException() {}
+		public uzException(String message, params object[] p) : base(String.Format(message, p)) {}
+		public uzException(Exception e) : base(e.Message, e) {}
+	}
+
+	public class uzCSharedMemory
+	{
+		IntPtr pMemory;
+
+		/// <summary>
+		/// The handle is created by the native library and never released here.
+		/// </summary>
+		[DllImport("Inklude.dll", SetLastError = true)] extern static IntPtr _inklude_createInstance();
+		[DllImport("Inklude.dll", SetLastError = true)] extern static bool _inklude_createMemory(IntPtr pMem, [MarshalAs(UnmanagedType.LPWStr)] string memName, uint memSize);
+		[DllImport("Inklude.dll", SetLastError = true)] extern static bool _inklude_readMemory(IntPtr pMem, byte[] buffer, uint readSize, uint offSet);
+		[DllImport("Inklude.dll", SetLastError = true)] extern static bool _inklude_writeMemory(IntPtr pMem, byte[] buffer, uint wroteSoze, uint offSet);
+		[DllImport("Inklude.dll", SetLastError = true)] extern static bool _isNewlyWritten(IntPtr pMem);
+
+		/// <summary>
+		/// MemoryName is passed by ref, but nothing assigns to it.
+		/// </summary>
+		public uzCSharedMemory(ref string MemoryName, uint MemorySize)
+		{
+			this.pMemory = _inklude_createInstance();
+			_inklude_createMemory(this.pMemory, MemoryName, MemorySize);
+		}
+
+		public bool ReadMemory(byte[] Buffer, uint ReadSize, uint OffSet)
+		{
+			return _inklude_readMemory(this.pMemory, Buffer, ReadSize, OffSet);
+		}
+
+		public bool WriteMemory(byte[] Buffer, uint WriteSize, uint OffSet)
+		{
+			return _inklude_writeMemory(this.pMemory, Buffer, WriteSize, OffSet);
+		}
+
+		public bool IsNewlyWritten()
+		{
+			return _isNewlyWritten(this.pMemory);
+		}
+	}
+
+	public class uzCTcpListenerSync
+	{
+		TcpListener listener;
+
+		public int Open(int Port)
+		{
+			// The Port argument is not used; port 0 makes the system choose a free port, and the
+			// method returns the port that was actually bound.
+			this.listener = new TcpListener(System.Net.IPAddress.Any, 0);
+			this.listener.Start();
+
+			IPEndPoint endPoint = (IPEndPoint)this.listener.LocalEndpoint;
+			int nPort = endPoint.Port;
+			return nPort;
+		}
+		public uzCTcpClientSync AcceptTcpClient()
+		{
+			uzCTcpClientSync uzClient = new uzCTcpClientSync();
+			TcpClient client = this.listener.AcceptTcpClient();
+			uzClient.RegisterClient(client);
+
+			return uzClient;
+		}
+	}
+
+	public enum VELRIRIO_TCP
+	{
+		BLOCKING = 0,
+		NON_BLOCKING,
+	}
+
+	public class CTcpClient
+	{
+		TcpClient client;
+
+		public CTcpClient(TcpClient nativeClient)
+		{
+			this.client = nativeClient;
+		}
+
+		public void Read(byte[] buffer, int offset, int size)
+		{
+			NetworkStream stream = this.client.GetStream();
+
+			int r = stream.Read(buffer, offset, size);
+			if(r < size)
+			{
+				int t = 0;
+				// Loops until the total reaches size; t accumulates the previous chunk before each
+				// further read.
+				while(r + t < size)
+				{
+					t += r;
+					r = stream.Read(buffer, offset + t, size - t);
+				}
+			}
+		}
+
+		public void Write(byte[] buffer, int offset, int size)
+		{
+			NetworkStream stream = this.client.GetStream();
+
+			stream.Write(buffer, offset, size);
+		}
+
+		AsyncCallback writeCallback = null;
+		public void BeginWrite(byte[] buffer, int offset, int size, AsyncCallback asyncCallback)
+		{
+			NetworkStream ns = this.client.GetStream();
+
+			this.writeCallback = asyncCallback;
+			ns.BeginWrite(buffer, offset, size, new AsyncCallback(this.AsyncWriteCallback), ns);
+		}
+
+		AsyncCallback readCallback = null;
+		byte[] mReadBuffer;
+		int mReadSize;
+		int mReadOffset;
+		public void BeginRead(byte[] buffer, int offset, int size, AsyncCallback asyncCallback)
+		{
+			NetworkStream ns = this.client.GetStream();
+
+			this.readCallback = asyncCallback;
+
+			this.mReadBuffer = buffer;
+			this.mReadOffset = offset;
+			this.mReadSize = size;
+
+			ns.BeginRead(buffer, offset, size, new AsyncCallback(this.AsyncReadCallback), ns);
+		}
+
+		void AsyncWriteCallback(IAsyncResult ar)
+		{
+			NetworkStream ns = (NetworkStream)ar.AsyncState;
+			ns.EndWrite(ar);
+
+			this.writeCallback(ar);
+		}
+
+		void AsyncReadCallback(IAsyncResult ar)
+		{
+			NetworkStream ns = (NetworkStream)ar.AsyncState;
+			int r = ns.EndRead(ar);
+
+			// A short read is resumed at the advanced offset, and the caller's callback gets the
+			// result of the last partial read only.
+			if(r < this.mReadSize)
+			{
+				this.mReadOffset += r;
+				this.mReadSize -= r;
+
+				ns.BeginRead(this.mReadBuffer, this.mReadOffset, this.mReadSize, new AsyncCallback(this.AsyncReadCallback), ns);
+			}
+			else
+			{
+				this.readCallback(ar);
+			}
+		}
+	}
+
+
+	public class uzCTcpServer
+	{
+		TcpListener listener;
+		uzCTcpClientSync client;
+		bool isStarted;
+
+		public uzCTcpServer()
+		{
+			this.client = null;
+			this.listener = null;
+			this.isStarted = false;
+		}
+
+		public void OpenServer(int Port)
+		{
+			this.listener = new TcpListener(IPAddress.Any, Port);
+			this.listener.Start();
+		}
+
+		uzCTcpClientSync getClient(TcpClient Client)
+		{
+			uzCTcpClientSync ret = new uzCTcpClientSync();
+			ret.RegisterClient(Client);
+
+			return ret;
+		}
+
+		public uzCTcpClientSync CheckForNewConnection(VELRIRIO_TCP Mode)
+		{
+			if (null == this.listener)
+			{
+				return null;
+			}
+
+			if (VELRIRIO_TCP.BLOCKING == Mode)
+			{
+				TcpClient client = this.listener.AcceptTcpClient();
+				return getClient(client);
+			}
+			else if (VELRIRIO_TCP.NON_BLOCKING == Mode)
+			{
+				// Only one accept is kept outstanding; acceptCallback clears isStarted so the next
+				// poll starts a new one.
+				if (!this.isStarted)
+				{
+					this.listener.BeginAcceptTcpClient(new AsyncCallback(this.acceptCallback), this.listener);
+					this.isStarted = true;
+				}
+
+				// Hands over the connection that acceptCallback stored and clears the slot, so
+				// each accepted client is returned once.
+				if (null != this.client)
+				{
+					uzCTcpClientSync ret = this.client;
+					this.client = null;
+					return ret;
+				}
+				else
+				{
+					return null;
+				}
+			}
+			else
+			{
+				this.listener.BeginAcceptTcpClient(new AsyncCallback(this.acceptCallback), this.listener);
+				return null;
+			}
+		}
+
+		void acceptCallback(IAsyncResult ar)
+		{
+			TcpClient client = this.listener.EndAcceptTcpClient(ar);
+			// A client that has not been collected yet is overwritten by a newer one.
+			this.client = getClient(client);
+
+			this.isStarted = false;
+		}
+	}
+
+	public class uzCDataBase
+	{
+		Hashtable rowTable;
+		Hashtable typeTable;
+		List<String> rowNameList;
+
+		public uzCDataBase()
+		{
+			this.rowTable = new Hashtable();
+			this.typeTable = new Hashtable();
+			this.rowNameList = new List<string>();
+		}
+
+		public bool AddRow(String RowName, object SampleData)
+		{
+			bool ret = false;
+			if(false == this.rowTable.ContainsKey(RowName))
+			{
+				List<object> li = new List<object>();
+				this.rowTable.Add(RowName, li);
+
+				// The first sample fixes the type for the row, so SampleData must not be null.
+				this.typeTable.Add(RowName, SampleData.GetType());
+				
+				this.rowNameList.Add(RowName);
+				ret = true;
+			}
+
+			return ret;
+		}
+
+		public bool AddColumn(String RowName, int nColumn, object Data)
+		{
+			bool ret = false;
+			if(true == this.rowTable.ContainsKey(RowName))
+			{
+				System.Type type = (System.Type)this.typeTable[RowName];
+				List<object> list = (List<object>)this.rowTable[RowName];
+
+				// The type must match exactly; a subclass of the sample's type is rejected.
+				if(Data.GetType() == type)
+				{
+					// Only when nColumn is exactly one past the current count is a single null
+					// added as padding; larger gaps are left unfilled, and the data is always
+					// appended at the end.
+					if(list.Count < nColumn)
+					{
+						for(; list.Count == nColumn - 1; ) list.Add(null);
+					}
+
+					list.Add(Data);
+					ret = true;
+				}
+			}
+
+			return ret;
+		}
+
+		private bool WriteData(String FileName)
+		{
+			FileInfo f = new System.IO.FileInfo(FileName);
+			StreamWriter t = f.CreateText();
+
+			List<String> tw = new List<string>();
+			// Each stored "row" is written as a column: line 0 holds the names and line i holds
+			// the i-th value of every row, each followed by ", ".
+			foreach(String id in this.rowNameList)
+			{
+				int index = 0;
+				while(tw.Count <= index) tw.Add("");
+				tw[index] += id;
+				tw[index] += ", ";
+
+				List<object> rowt = (List<object>)this.rowTable[id];
+				foreach(object o in rowt)
+				{
+					index++;
+					while(tw.Count <= index) tw.Add("");
+					tw[index] += (null == o) ? "" : o.ToString();
+					tw[index] += ", ";
+				}
+			}
+
+			foreach(String s in tw)
+			{
+				t.WriteLine(s);
+			}
+
+			t.Close();
+
+			return false;
+		}
+	}
+
+	public class CThread
+	{
+		public delegate object ThreadMethod(object obj);
+
+		Thread thread;
+		ThreadMethod threadMethod;
+
+		object param;
+
+		public CThread()
+		{
+			this.thread = null;
+			this.threadMethod = null;
+		}
+
+		public void Start()
+		{
+			// runApplication loops forever on the calling thread, so Start never returns once a
+			// thread is set.
+			if(null != this.thread)
+			runApplication();
+		}
+
+		public void Stop()
+		{
+			this.thread.Abort();
+		}
+
+		public void Suspend()
+		{
+			if(null != this.thread)
+			{
+				this.thread.Suspend();
+			}
+		}
+
+		private void runApplication()
+		{
+			for(;;)
+			{
+				this.threadMethod(this.param);
+			}
+		}
+
+		protected void RegisterThreadMethod(ThreadMethod method, object obj)
+		{
+			this.threadMethod = method;
+			this.param = obj;
+		}
+	}
+}
