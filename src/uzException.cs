@@ -6,7 +6,7 @@ namespace velririo
   /// A velririo exception
   /// </summary>
   [ Serializable() ]
-  public class uzException : System.Exception
+  public partial class uzException : System.Exception
   {
     public uzException()
         : base()

@@ -40,8 +40,8 @@ namespace velririo
 			// without notice, not queued.
 			if (this.isSendable)
 			{
-				this.client.GetStream().BeginWrite(Data, Offset, Size, new AsyncCallback(this._endSend), Offset);
 				this.isSendable = false;
+				this.client.GetStream().BeginWrite(Data, Offset, Size, new AsyncCallback(this._endSend), Offset);
 			}
 		}
 
@@ -246,11 +246,9 @@ namespace velririo
 		}
 	}
 
-	public class uzException : Exception
+	public partial class uzException : Exception
 	{
-		public uzException() {}
 		public uzException(String message, params object[] p) : base(String.Format(message, p)) {}
-		public uzException(Exception e) : base(e.Message, e) {}
 	}
 
 	public class uzCSharedMemory

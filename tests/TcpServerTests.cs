@@ -1,0 +1,129 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+using static velririo.Tests.Loopback;
+
+namespace velririo.Tests
+{
+    public class TcpServerTests
+    {
+        static readonly byte[] Data = { 1, 2, 3, 4, 5, 6 };
+
+        [Fact]
+        public void CTcpServerAcceptsBlockingAndNonBlocking()
+        {
+            int port = FreePort();
+            CTcpServer server = new CTcpServer();
+            server.OpenServer(port);
+
+            CTcpClientSync client = new CTcpClientSync(16);
+            client.ConnectToServer(Address, port);
+            CTcpClientSync accepted = Within(() => server.CheckForNewConnection(VELRIRIO_TCP.BLOCKING));
+            Assert.Equal(Data.Length, client.SendData(Data, 0, Data.Length));
+            byte[] buf = new byte[Data.Length];
+            Within(() => accepted.Receive(buf, 0, buf.Length));
+            Assert.Equal(Data, buf);
+
+            Assert.Null(server.CheckForNewConnection(VELRIRIO_TCP.NON_BLOCKING));
+            CTcpClientSync second = new CTcpClientSync(16);
+            second.ConnectToServer(Address, port);
+            CTcpClientSync polled = PollUntil(() => server.CheckForNewConnection(VELRIRIO_TCP.NON_BLOCKING));
+            Assert.NotNull(polled);
+            Assert.Null(server.CheckForNewConnection(VELRIRIO_TCP.NON_BLOCKING));
+            polled.SendData(Data, 0, Data.Length);
+            Within(() => second.Receive(buf, 0, buf.Length));
+            Assert.Equal(Data, buf);
+        }
+
+        [Fact]
+        public void uzCTcpServerAcceptsBlockingAndNonBlocking()
+        {
+            int port = FreePort();
+            uzCTcpServer server = new uzCTcpServer();
+            server.OpenServer(port);
+
+            uzCTcpClientSync client = new uzCTcpClientSync();
+            client.ConnectToServer(Address, port);
+            uzCTcpClientSync accepted = Within(() => server.CheckForNewConnection(VELRIRIO_TCP.BLOCKING));
+            Assert.Equal(Data.Length, client.SendData(Data, 0, Data.Length));
+            byte[] buf = new byte[Data.Length];
+            Within(() => accepted.Receive(buf, 0, buf.Length));
+            Assert.Equal(Data, buf);
+
+            Assert.Null(server.CheckForNewConnection(VELRIRIO_TCP.NON_BLOCKING));
+            uzCTcpClientSync second = new uzCTcpClientSync();
+            second.ConnectToServer(Address, port);
+            uzCTcpClientSync polled = PollUntil(() => server.CheckForNewConnection(VELRIRIO_TCP.NON_BLOCKING));
+            Assert.NotNull(polled);
+            Assert.Null(server.CheckForNewConnection(VELRIRIO_TCP.NON_BLOCKING));
+            polled.SendData(Data, 0, Data.Length);
+            Within(() => second.Receive(buf, 0, buf.Length));
+            Assert.Equal(Data, buf);
+        }
+
+        [Fact]
+        public void CheckForNewConnectionGivesNullBeforeOpenServer()
+        {
+            Assert.Null(new CTcpServer().CheckForNewConnection(VELRIRIO_TCP.BLOCKING));
+            Assert.Null(new uzCTcpServer().CheckForNewConnection(VELRIRIO_TCP.BLOCKING));
+        }
+
+        [Fact]
+        public void SendDataGivesZeroWithNoClient()
+        {
+            Assert.Equal(0, new CTcpClientSync(16).SendData(Data, 0, Data.Length));
+            Assert.Equal(0, new uzCTcpClientSync().SendData(Data, 0, Data.Length));
+        }
+
+        [Fact]
+        public void uzCTcpListenerAsyncDeliversAMessageSentInTwoPieces()
+        {
+            uzCTcpListenerAsync listener = new uzCTcpListenerAsync();
+            int port = listener.Open(0);
+            uzCTcpClientAsync accepted = null;
+            ManualResetEvent acceptDone = new ManualResetEvent(false);
+            listener.BeginAcceptTcpClient(c => { accepted = (uzCTcpClientAsync)c; acceptDone.Set(); });
+
+            uzCTcpClientAsync client = new uzCTcpClientAsync();
+            client.ConnectToServer(Address, port);
+            Assert.True(acceptDone.WaitOne(5000));
+
+            byte[] buf = new byte[Data.Length];
+            ManualResetEvent received = new ManualResetEvent(false);
+            accepted.BeginReceive(buf, 0, buf.Length, p => { Assert.Equal("param", p); received.Set(); }, "param");
+            client.BeginSend(Data, 0, 2);
+            Assert.False(received.WaitOne(200));
+            client.BeginSend(Data, 2, Data.Length - 2);
+            Assert.True(received.WaitOne(5000));
+            Assert.Equal(Data, buf);
+        }
+
+        [Fact]
+        public void CTcpClientReadsWholeMessagesSyncAndAsync()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            TcpClient native = new TcpClient();
+            native.Connect(Address, ((IPEndPoint)listener.LocalEndpoint).Port);
+            CTcpClient a = new CTcpClient(native);
+            CTcpClient b = new CTcpClient(Within(() => listener.AcceptTcpClient()));
+
+            byte[] buf = new byte[Data.Length];
+            a.Write(Data, 0, 2);
+            System.Threading.Tasks.Task read = System.Threading.Tasks.Task.Run(() => b.Read(buf, 0, buf.Length));
+            Thread.Sleep(100);
+            a.Write(Data, 2, Data.Length - 2);
+            Assert.True(read.Wait(5000));
+            Assert.Equal(Data, buf);
+
+            byte[] back = new byte[Data.Length];
+            ManualResetEvent wrote = new ManualResetEvent(false), readDone = new ManualResetEvent(false);
+            a.BeginRead(back, 0, back.Length, ar => readDone.Set());
+            b.BeginWrite(buf, 0, buf.Length, ar => wrote.Set());
+            Assert.True(wrote.WaitOne(5000));
+            Assert.True(readDone.WaitOne(5000));
+            Assert.Equal(Data, back);
+        }
+    }
+}
