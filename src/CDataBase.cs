@@ -89,7 +89,7 @@ namespace velririo
         // ----------------------------------------------------------------
         //  ㄱ ㅔ이터 파일 출력
         // ----------------------------------------------------------------
-        private bool WriteData(string FileName)
+        public bool WriteData(string FileName)
         {
             System.IO.FileInfo fInfo =
                 new System.IO.FileInfo(FileName);
@@ -129,8 +129,7 @@ namespace velririo
             // Close the file.
             sw.Close();
 
-            // The result is false even when the file was written.
-            return false;
+            return true;
         }
     };
 

@@ -295,9 +295,9 @@ namespace velririo
 
 		public int Open(int Port)
 		{
-			// The Port argument is not used; port 0 makes the system choose a free port, and the
-			// method returns the port that was actually bound.
-			this.listener = new TcpListener(System.Net.IPAddress.Any, 0);
+			// With Port 0 the system picks a free port; the method returns the port that was
+			// actually bound.
+			this.listener = new TcpListener(System.Net.IPAddress.Any, Port);
 			this.listener.Start();
 
 			IPEndPoint endPoint = (IPEndPoint)this.listener.LocalEndpoint;
@@ -531,12 +531,10 @@ namespace velririo
 				// The type must match exactly; a subclass of the sample's type is rejected.
 				if(Data.GetType() == type)
 				{
-					// Only when nColumn is exactly one past the current count is a single null
-					// added as padding; larger gaps are left unfilled, and the data is always
-					// appended at the end.
+					// Pads with nulls up to index nColumn; the data is always appended at the end.
 					if(list.Count < nColumn)
 					{
-						for(; list.Count == nColumn - 1; ) list.Add(null);
+						for(; list.Count < nColumn; ) list.Add(null);
 					}
 
 					list.Add(Data);
@@ -547,7 +545,7 @@ namespace velririo
 			return ret;
 		}
 
-		private bool WriteData(String FileName)
+		public bool WriteData(String FileName)
 		{
 			FileInfo f = new System.IO.FileInfo(FileName);
 			StreamWriter t = f.CreateText();
@@ -579,7 +577,7 @@ namespace velririo
 
 			t.Close();
 
-			return false;
+			return true;
 		}
 	}
 
@@ -600,10 +598,9 @@ namespace velririo
 
 		public void Start()
 		{
-			// runApplication loops forever on the calling thread, so Start never returns once a
-			// thread is set.
-			if(null != this.thread)
-			runApplication();
+			// runApplication loops forever on a thread of its own, so Start returns.
+			this.thread = new Thread(new ThreadStart(this.runApplication));
+			this.thread.Start();
 		}
 
 		public void Stop()

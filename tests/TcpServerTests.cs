@@ -77,6 +77,26 @@ namespace velririo.Tests
         }
 
         [Fact]
+        public void uzCTcpListenerSyncListensOnTheGivenPort()
+        {
+            int port = FreePort();
+            uzCTcpListenerSync listener = new uzCTcpListenerSync();
+            Assert.Equal(port, listener.Open(port));
+
+            uzCTcpClientSync client = new uzCTcpClientSync();
+            client.ConnectToServer(Address, port);
+            uzCTcpClientSync accepted = Within(() => listener.AcceptTcpClient());
+            byte[] buf = new byte[Data.Length];
+            client.SendData(Data, 0, Data.Length);
+            Within(() => accepted.Receive(buf, 0, buf.Length));
+            Assert.Equal(Data, buf);
+            byte[] back = new byte[Data.Length];
+            accepted.SendData(buf, 0, buf.Length);
+            Within(() => client.Receive(back, 0, back.Length));
+            Assert.Equal(Data, back);
+        }
+
+        [Fact]
         public void uzCTcpListenerAsyncDeliversAMessageSentInTwoPieces()
         {
             uzCTcpListenerAsync listener = new uzCTcpListenerAsync();
