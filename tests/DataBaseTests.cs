@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using Xunit;
 
@@ -8,8 +9,15 @@ namespace velririo.Tests
         // "name" gets its value for column 3 with 1 value in: two nulls pad it, written as empty cells.
         static readonly string[] Expected = { "id, name, ", "1, x, ", "2, , ", "3, , ", "4, w, " };
 
-        static string[] Written(System.Func<string, bool> writeData)
+        // Fills two rows through the given AddRow and AddColumn, then returns the lines WriteData wrote.
+        static string[] FillAndWrite(Func<string, object, bool> addRow, Func<string, int, object, bool> addColumn, Func<string, bool> writeData)
         {
+            Assert.True(addRow("id", 0));
+            Assert.True(addRow("name", ""));
+            for (int i = 0; i < 4; i++) Assert.True(addColumn("id", i, i + 1));
+            Assert.True(addColumn("name", 0, "x"));
+            Assert.True(addColumn("name", 3, "w"));
+
             string file = Path.GetTempFileName();
             try
             {
@@ -23,24 +31,14 @@ namespace velririo.Tests
         public void CDataBaseWritesRowsAsCsvColumns()
         {
             CDataBase db = new CDataBase();
-            Assert.True(db.AddRow("id", 0));
-            Assert.True(db.AddRow("name", ""));
-            for (int i = 0; i < 4; i++) Assert.True(db.AddColumn("id", i, i + 1));
-            Assert.True(db.AddColumn("name", 0, "x"));
-            Assert.True(db.AddColumn("name", 3, "w"));
-            Assert.Equal(Expected, Written(db.WriteData));
+            Assert.Equal(Expected, FillAndWrite(db.AddRow, db.AddColumn, db.WriteData));
         }
 
         [Fact]
         public void uzCDataBaseWritesRowsAsCsvColumns()
         {
             uzCDataBase db = new uzCDataBase();
-            Assert.True(db.AddRow("id", 0));
-            Assert.True(db.AddRow("name", ""));
-            for (int i = 0; i < 4; i++) Assert.True(db.AddColumn("id", i, i + 1));
-            Assert.True(db.AddColumn("name", 0, "x"));
-            Assert.True(db.AddColumn("name", 3, "w"));
-            Assert.Equal(Expected, Written(db.WriteData));
+            Assert.Equal(Expected, FillAndWrite(db.AddRow, db.AddColumn, db.WriteData));
         }
 
         [Fact]

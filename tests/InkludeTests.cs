@@ -1,3 +1,4 @@
+using System;
 using System.Text;
 using Xunit;
 using static velririo.Tests.Loopback;
@@ -9,36 +10,32 @@ namespace velririo.Tests
     {
         static readonly byte[] Data = { 9, 8, 7, 6 };
 
+        // One instance writes, the other sees it as newly written and reads the same bytes.
+        static void SharesBytes(Func<byte[], uint, uint, bool> write, Func<bool> writerIsNew, Func<bool> readerIsNew, Func<byte[], uint, uint, bool> read)
+        {
+            Assert.True(write(Data, (uint)Data.Length, 10));
+            Assert.False(writerIsNew());
+            Assert.True(readerIsNew());
+            byte[] buf = new byte[Data.Length];
+            Assert.True(read(buf, (uint)buf.Length, 10));
+            Assert.Equal(Data, buf);
+            Assert.False(readerIsNew());
+        }
+
         [Fact]
         public void CSharedMemorySharesBytesBetweenInstancesOfOneName()
         {
             string name = "velririo-test-CSharedMemory";
-            CSharedMemory writer = new CSharedMemory(ref name, 64);
-            CSharedMemory reader = new CSharedMemory(ref name, 64);
-
-            Assert.True(writer.WriteMemory(Data, (uint)Data.Length, 10));
-            Assert.False(writer.IsNewlyWritten());
-            Assert.True(reader.IsNewlyWritten());
-            byte[] buf = new byte[Data.Length];
-            Assert.True(reader.ReadMemory(buf, (uint)buf.Length, 10));
-            Assert.Equal(Data, buf);
-            Assert.False(reader.IsNewlyWritten());
+            CSharedMemory writer = new CSharedMemory(ref name, 64), reader = new CSharedMemory(ref name, 64);
+            SharesBytes(writer.WriteMemory, writer.IsNewlyWritten, reader.IsNewlyWritten, reader.ReadMemory);
         }
 
         [Fact]
         public void uzCSharedMemorySharesBytesBetweenInstancesOfOneName()
         {
             string name = "velririo-test-uzCSharedMemory";
-            uzCSharedMemory writer = new uzCSharedMemory(ref name, 64);
-            uzCSharedMemory reader = new uzCSharedMemory(ref name, 64);
-
-            Assert.True(writer.WriteMemory(Data, (uint)Data.Length, 10));
-            Assert.False(writer.IsNewlyWritten());
-            Assert.True(reader.IsNewlyWritten());
-            byte[] buf = new byte[Data.Length];
-            Assert.True(reader.ReadMemory(buf, (uint)buf.Length, 10));
-            Assert.Equal(Data, buf);
-            Assert.False(reader.IsNewlyWritten());
+            uzCSharedMemory writer = new uzCSharedMemory(ref name, 64), reader = new uzCSharedMemory(ref name, 64);
+            SharesBytes(writer.WriteMemory, writer.IsNewlyWritten, reader.IsNewlyWritten, reader.ReadMemory);
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -10,56 +11,48 @@ namespace velririo.Tests
     {
         static readonly byte[] Data = { 1, 2, 3, 4, 5, 6 };
 
+        // A blocking accept and a round trip, then a polled accept that gives null before the
+        // client connects and that client once; T is the server's sync client class.
+        static void AcceptsBlockingAndNonBlocking<T>(Action<int> openServer, Func<VELRIRIO_TCP, T> check,
+            Func<int, T> connect, Func<T, byte[], int> send, Action<T, byte[]> receive) where T : class
+        {
+            int port = FreePort();
+            openServer(port);
+
+            T client = connect(port);
+            T accepted = Within(() => check(VELRIRIO_TCP.BLOCKING));
+            Assert.Equal(Data.Length, send(client, Data));
+            byte[] buf = new byte[Data.Length];
+            Within(() => receive(accepted, buf));
+            Assert.Equal(Data, buf);
+
+            Assert.Null(check(VELRIRIO_TCP.NON_BLOCKING));
+            T second = connect(port);
+            T polled = PollUntil(() => check(VELRIRIO_TCP.NON_BLOCKING));
+            Assert.NotNull(polled);
+            Assert.Null(check(VELRIRIO_TCP.NON_BLOCKING));
+            send(polled, Data);
+            buf = new byte[Data.Length];
+            Within(() => receive(second, buf));
+            Assert.Equal(Data, buf);
+        }
+
         [Fact]
         public void CTcpServerAcceptsBlockingAndNonBlocking()
         {
-            int port = FreePort();
             CTcpServer server = new CTcpServer();
-            server.OpenServer(port);
-
-            CTcpClientSync client = new CTcpClientSync(16);
-            client.ConnectToServer(Address, port);
-            CTcpClientSync accepted = Within(() => server.CheckForNewConnection(VELRIRIO_TCP.BLOCKING));
-            Assert.Equal(Data.Length, client.SendData(Data, 0, Data.Length));
-            byte[] buf = new byte[Data.Length];
-            Within(() => accepted.Receive(buf, 0, buf.Length));
-            Assert.Equal(Data, buf);
-
-            Assert.Null(server.CheckForNewConnection(VELRIRIO_TCP.NON_BLOCKING));
-            CTcpClientSync second = new CTcpClientSync(16);
-            second.ConnectToServer(Address, port);
-            CTcpClientSync polled = PollUntil(() => server.CheckForNewConnection(VELRIRIO_TCP.NON_BLOCKING));
-            Assert.NotNull(polled);
-            Assert.Null(server.CheckForNewConnection(VELRIRIO_TCP.NON_BLOCKING));
-            polled.SendData(Data, 0, Data.Length);
-            Within(() => second.Receive(buf, 0, buf.Length));
-            Assert.Equal(Data, buf);
+            AcceptsBlockingAndNonBlocking(server.OpenServer, server.CheckForNewConnection,
+                port => { CTcpClientSync c = new CTcpClientSync(16); c.ConnectToServer(Address, port); return c; },
+                (c, d) => c.SendData(d, 0, d.Length), (c, b) => c.Receive(b, 0, b.Length));
         }
 
         [Fact]
         public void uzCTcpServerAcceptsBlockingAndNonBlocking()
         {
-            int port = FreePort();
             uzCTcpServer server = new uzCTcpServer();
-            server.OpenServer(port);
-
-            uzCTcpClientSync client = new uzCTcpClientSync();
-            client.ConnectToServer(Address, port);
-            uzCTcpClientSync accepted = Within(() => server.CheckForNewConnection(VELRIRIO_TCP.BLOCKING));
-            Assert.Equal(Data.Length, client.SendData(Data, 0, Data.Length));
-            byte[] buf = new byte[Data.Length];
-            Within(() => accepted.Receive(buf, 0, buf.Length));
-            Assert.Equal(Data, buf);
-
-            Assert.Null(server.CheckForNewConnection(VELRIRIO_TCP.NON_BLOCKING));
-            uzCTcpClientSync second = new uzCTcpClientSync();
-            second.ConnectToServer(Address, port);
-            uzCTcpClientSync polled = PollUntil(() => server.CheckForNewConnection(VELRIRIO_TCP.NON_BLOCKING));
-            Assert.NotNull(polled);
-            Assert.Null(server.CheckForNewConnection(VELRIRIO_TCP.NON_BLOCKING));
-            polled.SendData(Data, 0, Data.Length);
-            Within(() => second.Receive(buf, 0, buf.Length));
-            Assert.Equal(Data, buf);
+            AcceptsBlockingAndNonBlocking(server.OpenServer, server.CheckForNewConnection,
+                port => { uzCTcpClientSync c = new uzCTcpClientSync(); c.ConnectToServer(Address, port); return c; },
+                (c, d) => c.SendData(d, 0, d.Length), (c, b) => c.Receive(b, 0, b.Length));
         }
 
         [Fact]
