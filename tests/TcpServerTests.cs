@@ -104,12 +104,14 @@ namespace velririo.Tests
 
             byte[] buf = new byte[Data.Length];
             ManualResetEvent received = new ManualResetEvent(false);
-            accepted.BeginReceive(buf, 0, buf.Length, p => { Assert.Equal("param", p); received.Set(); }, "param");
+            object given = null;
+            accepted.BeginReceive(buf, 0, buf.Length, p => { given = p; received.Set(); }, "param");
             client.BeginSend(Data, 0, 2);
             Assert.False(received.WaitOne(200));
             client.BeginSend(Data, 2, Data.Length - 2);
             Assert.True(received.WaitOne(5000));
             Assert.Equal(Data, buf);
+            Assert.Equal("param", given);
         }
 
         [Fact]
