@@ -97,6 +97,8 @@ namespace velririo
             // Create the CSV file to which grid data will be exported.
             System.IO.StreamWriter sw = fInfo.CreateText();
             System.Collections.Generic.List<string> strList = new System.Collections.Generic.List<string>();
+            // An empty cell for each row written so far, to start a line that earlier rows left out.
+            string pad = "";
 
             // Write each row and then its column to a line in the CSV file.
             foreach (string key in rowNameList)
@@ -113,12 +115,15 @@ namespace velririo
                 foreach (object data in column)
                 {
                     ++cnt;
-                    // A row shorter than earlier ones adds nothing to the later lines, so its
-                    // cells shift left there; null values become empty strings.
-                    if (strList.Count <= cnt) strList.Add("");
+                    // Null values become empty strings.
+                    if (strList.Count <= cnt) strList.Add(pad);
                     strList[cnt] += System.Convert.ToString(data);
                     strList[cnt] += ", ";
                 }
+
+                // A row shorter than the others gets empty cells on the lines past its end.
+                while (++cnt < strList.Count) strList[cnt] += ", ";
+                pad += ", ";
             }
 
             foreach (string line in strList)

@@ -36,8 +36,8 @@ namespace velririo
         {
             if (isSendable)
             {
-                client.GetStream().BeginWrite(Data, Offset, Size, _endSend, Offset);
                 isSendable = false;
+                client.GetStream().BeginWrite(Data, Offset, Size, _endSend, Offset);
             }
         }   
 
@@ -66,6 +66,12 @@ namespace velririo
         void _endRecv(IAsyncResult result)
         {
             int recvdCount = client.GetStream().EndRead(result);
+            // A read of 0 bytes means the peer has closed: the read is not reissued and the
+            // callback does not run.
+            if (0 == recvdCount)
+            {
+                return;
+            }
             // A partial read continues from the new offset. Example: with Size 100 and 40 bytes
             // read, the next read asks for 60 at Offset+40.
             if (recvSize != recvdCount)
@@ -75,16 +81,14 @@ namespace velririo
                 recvOffset += recvdCount;
                 recvSize -= recvdCount;
 
-                // A read of 0 bytes (peer closed) never reaches recvSize, so this keeps reissuing
-                // reads.
                 client.GetStream().BeginRead(DataBuffer, recvOffset, recvSize, _endRecv, DataBuffer);
             }
             else
             {
-                // The callback runs before isReceivable is reset, so a BeginReceive made from
-                // inside the callback is ignored.
-                recvCallback(recvParam);
+                // isReceivable is reset before the callback runs, so the callback may start the
+                // next receive.
                 isReceivable = true;
+                recvCallback(recvParam);
             }
         }
     };

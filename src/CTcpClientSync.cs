@@ -38,11 +38,13 @@ namespace velririo
                 }
                 catch (System.IO.IOException e)
                 {
-                    // After a write failure the client is dropped, so later calls return 0; the
-                    // failed call still returns Size.
+                    // After a write failure the client is closed and dropped, so this and later
+                    // calls return 0.
+                    client.Close();
                     client = null;
 
-                    e.ToString();                
+                    errorMessage = e.ToString();
+                    return 0;
                 }
 
                 return Size;
@@ -56,21 +58,24 @@ namespace velririo
             Socket s = client.Client;
             NetworkStream ns = client.GetStream();
             
-            // Loops until Size bytes have been read. When Available is 0 it spins without
-            // blocking, and a closed peer keeps it looping as long as CanRead stays true.
+            // Loops until Size bytes have been read. While fewer have arrived, Read blocks until
+            // more come; a read of 0 bytes means the peer has closed before Size bytes came.
             while (ns.CanRead && 0 != Size)
             {
                 int avail = s.Available;
                 if (avail >= Size)
                 {
-                    // The return value of Read is not checked, so Offset advances by Available
-                    // rather than by the bytes actually copied.
+                    // Available covers Size, so this read takes all Size bytes.
                     ns.Read(Data, Offset, Size);
                     Size = 0;
                 }
                 else
                 {
-                    ns.Read(Data, Offset, avail);
+                    avail = ns.Read(Data, Offset, Size);
+                    if (0 == avail)
+                    {
+                        throw new EndOfStreamException();
+                    }
                     Offset += avail;
                     Size -= avail;
                 }

@@ -51,8 +51,9 @@ namespace velririo
             }
             else if (VELRIRIO_TCP.NON_BLOCKING == Mode)
             {
-                // Only one accept is pending at a time; isStarted is cleared in acceptCallback so
-                // the next poll starts another accept.
+                // Only one accept is pending at a time; isStarted is cleared once its client is
+                // handed out, so the next poll starts another accept and no stored client is
+                // overwritten.
                 if (!isStarted)
                 {
                     listener.BeginAcceptTcpClient(acceptCallback, listener);
@@ -65,6 +66,7 @@ namespace velririo
                 {
                     CTcpClientSync retClient = client;
                     client = null;
+                    isStarted = false;
                     return retClient;                
                 }
                 else
@@ -81,14 +83,11 @@ namespace velririo
 
         void acceptCallback(IAsyncResult ar)
         {
-            // Runs on a thread-pool thread; client and isStarted are shared with the polling
-            // thread without locking, and a second accept finishing before a poll overwrites the
-            // first client.
+            // Runs on a thread-pool thread; the polling thread starts no other accept until it
+            // has handed out the client stored here.
             TcpClient c = listener.EndAcceptTcpClient(ar);
 
             client = getClient(c);
-
-            isStarted = false;
         }
     };
 }

@@ -71,6 +71,13 @@ namespace velririo
 		{
 			int p = this.client.GetStream().EndRead(result);
 
+			// A read of 0 bytes means the peer has closed: the read is not reissued and the
+			// callback does not run.
+			if (0 == p)
+			{
+				return;
+			}
+
 			// EndRead may return fewer bytes than requested, so the read is reissued for the
 			// remainder; the user callback runs only once all Size bytes have arrived. For
 			// example, Size 100 with 40 read gives offset +40 and a remaining size of 60.
@@ -86,10 +93,10 @@ namespace velririo
 				return;
 			}
 
-			this.recvCallback(this.recvParam);
-			// The flag is cleared only after the callback returns, so a BeginReceive called from
-			// inside the callback is ignored.
+			// The flag is cleared before the callback runs, so the callback may start the next
+			// receive.
 			this.isReceivable = true;
+			this.recvCallback(this.recvParam);
 		}
 	}
 
@@ -161,10 +168,8 @@ namespace velririo
 		}
 		public void BeginAcceptTcpClient(EndCallback asyncEndCallback)
 		{
-			this.listener.BeginAcceptTcpClient(new AsyncCallback(this._endCallback), listener);
-			// The callback is stored after the accept is started, so a connection accepted at once
-			// could reach _endCallback before endCallback is set.
 			this.endCallback = asyncEndCallback;
+			this.listener.BeginAcceptTcpClient(new AsyncCallback(this._endCallback), listener);
 		}
 		private void _endCallback(IAsyncResult result)
 		{
@@ -209,10 +214,12 @@ namespace velririo
 				}
 				catch (System.IO.IOException e)
 				{
-					// On an IO error the connection is dropped, so later sends return 0; this call
-					// still reports Size.
+					// On an IO error the connection is closed and dropped, so this and later sends
+					// return 0.
+					this.client.Close();
 					this.client = null;
-					e.ToString();
+					this.errorMessage = e.ToString();
+					return 0;
 				}
 				return Size;
 			}
@@ -225,15 +232,19 @@ namespace velririo
 			Socket socket = this.client.Client;
 			System.Net.Sockets.NetworkStream ns = this.client.GetStream();
 
-			// Takes only what socket.Available reports, so when nothing has arrived it reads zero
-			// bytes and spins until data comes.
+			// While fewer than Size bytes have arrived, Read blocks until more come; a read of 0
+			// bytes means the peer has closed before Size bytes came.
 			while (ns.CanRead && Size != 0)
 			{
 				int availSize = socket.Available;
 
 				if (availSize < Size)
 				{
-					ns.Read(Data, Offset, availSize);
+					availSize = ns.Read(Data, Offset, Size);
+					if (0 == availSize)
+					{
+						throw new EndOfStreamException();
+					}
 					Offset += availSize;
 					Size -= availSize;
 				}
@@ -341,6 +352,11 @@ namespace velririo
 				// further read.
 				while(r + t < size)
 				{
+					// A read of 0 bytes means the peer has closed before size bytes came.
+					if(0 == r)
+					{
+						throw new EndOfStreamException();
+					}
 					t += r;
 					r = stream.Read(buffer, offset + t, size - t);
 				}
@@ -392,6 +408,13 @@ namespace velririo
 		{
 			NetworkStream ns = (NetworkStream)ar.AsyncState;
 			int r = ns.EndRead(ar);
+
+			// A read of 0 bytes means the peer has closed: the read is not reissued and the
+			// callback does not run.
+			if(0 == r)
+			{
+				return;
+			}
 
 			// A short read is resumed at the advanced offset, and the caller's callback gets the
 			// result of the last partial read only.
@@ -451,8 +474,8 @@ namespace velririo
 			}
 			else if (VELRIRIO_TCP.NON_BLOCKING == Mode)
 			{
-				// Only one accept is kept outstanding; acceptCallback clears isStarted so the next
-				// poll starts a new one.
+				// Only one accept is kept outstanding; isStarted is cleared once its client is handed
+				// out, so the next poll starts a new one and no stored client is overwritten.
 				if (!this.isStarted)
 				{
 					this.listener.BeginAcceptTcpClient(new AsyncCallback(this.acceptCallback), this.listener);
@@ -465,6 +488,7 @@ namespace velririo
 				{
 					uzCTcpClientSync ret = this.client;
 					this.client = null;
+					this.isStarted = false;
 					return ret;
 				}
 				else
@@ -482,10 +506,7 @@ namespace velririo
 		void acceptCallback(IAsyncResult ar)
 		{
 			TcpClient client = this.listener.EndAcceptTcpClient(ar);
-			// A client that has not been collected yet is overwritten by a newer one.
 			this.client = getClient(client);
-
-			this.isStarted = false;
 		}
 	}
 
@@ -551,6 +572,8 @@ namespace velririo
 			StreamWriter t = f.CreateText();
 
 			List<String> tw = new List<string>();
+			// An empty cell for each row written so far, to start a line that earlier rows left out.
+			string pad = "";
 			// Each stored "row" is written as a column: line 0 holds the names and line i holds
 			// the i-th value of every row, each followed by ", ".
 			foreach(String id in this.rowNameList)
@@ -564,10 +587,13 @@ namespace velririo
 				foreach(object o in rowt)
 				{
 					index++;
-					while(tw.Count <= index) tw.Add("");
+					while(tw.Count <= index) tw.Add(pad);
 					tw[index] += (null == o) ? "" : o.ToString();
 					tw[index] += ", ";
 				}
+				// A row shorter than the others gets empty cells on the lines past its end.
+				while(++index < tw.Count) tw[index] += ", ";
+				pad += ", ";
 			}
 
 			foreach(String s in tw)

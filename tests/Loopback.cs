@@ -1,8 +1,12 @@
 using System;
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using Xunit;
+
+// AssertNotSpinning measures the whole process, so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace velririo.Tests
 {
@@ -24,13 +28,27 @@ namespace velririo.Tests
         public static T Within<T>(Func<T> f)
         {
             Task<T> t = Task.Run(f);
-            Assert.True(t.Wait(TimeoutMs), "timed out");
-            return t.Result;
+            Assert.True(0 == Task.WaitAny(new Task[] { t }, TimeoutMs), "timed out");
+            return t.GetAwaiter().GetResult();
         }
 
         public static void Within(Action a)
         {
             Within(() => { a(); return 0; });
+        }
+
+        // Fails when the process keeps a core busy, as a read that is reissued for ever does: a
+        // burst of other work may fill one of three windows, a spinning read fills them all.
+        public static void AssertNotSpinning()
+        {
+            double least = double.MaxValue;
+            for (int i = 0; i < 3; i++)
+            {
+                TimeSpan before = Process.GetCurrentProcess().TotalProcessorTime;
+                System.Threading.Thread.Sleep(200);
+                least = Math.Min(least, (Process.GetCurrentProcess().TotalProcessorTime - before).TotalMilliseconds);
+            }
+            Assert.True(least < 50, "busy");
         }
 
         public static T PollUntil<T>(Func<T> f) where T : class

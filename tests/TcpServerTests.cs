@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -35,6 +36,17 @@ namespace velririo.Tests
             buf = new byte[Data.Length];
             Within(() => receive(second, buf));
             Assert.Equal(Data, buf);
+
+            // A peer that closes mid-message: Receive ends with EndOfStreamException, and the send
+            // that fails once the peer is gone gives 0.
+            TcpClient peer = new TcpClient(Address, port);
+            T gone = PollUntil(() => check(VELRIRIO_TCP.NON_BLOCKING));
+            peer.GetStream().Write(Data, 0, 2);
+            peer.Close();
+            Assert.Throws<EndOfStreamException>(() => Within(() => receive(gone, new byte[Data.Length])));
+            send(gone, Data);
+            Thread.Sleep(100);
+            Assert.Equal(0, send(gone, Data));
         }
 
         [Fact]
@@ -112,6 +124,21 @@ namespace velririo.Tests
             Assert.True(received.WaitOne(5000));
             Assert.Equal(Data, buf);
             Assert.Equal("param", given);
+
+            // A peer sends a message and 2 more bytes, then closes: a receive started inside the
+            // callback gets the 2 bytes, and one made after the close is not reissued for ever.
+            acceptDone.Reset();
+            listener.BeginAcceptTcpClient(c => { accepted = (uzCTcpClientAsync)c; acceptDone.Set(); });
+            TcpClient peer = new TcpClient(Address, port);
+            Assert.True(acceptDone.WaitOne(5000));
+            ManualResetEvent nextDone = new ManualResetEvent(false);
+            accepted.BeginReceive(buf, 0, buf.Length, p => accepted.BeginReceive(buf, 0, 2, q => nextDone.Set(), null), null);
+            peer.GetStream().Write(Data, 0, Data.Length);
+            peer.GetStream().Write(Data, 0, 2);
+            peer.Close();
+            Assert.True(nextDone.WaitOne(5000));
+            accepted.BeginReceive(buf, 0, buf.Length, p => { }, null);
+            AssertNotSpinning();
         }
 
         [Fact]
@@ -139,6 +166,14 @@ namespace velririo.Tests
             Assert.True(wrote.WaitOne(5000));
             Assert.True(readDone.WaitOne(5000));
             Assert.Equal(Data, back);
+
+            // The peer closes mid-message: Read ends with EndOfStreamException, and BeginRead is
+            // not reissued for ever.
+            a.Write(Data, 0, 2);
+            native.Close();
+            Assert.Throws<EndOfStreamException>(() => Within(() => b.Read(buf, 0, buf.Length)));
+            b.BeginRead(buf, 0, buf.Length, ar => { });
+            AssertNotSpinning();
         }
     }
 }
