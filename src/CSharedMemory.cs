@@ -28,7 +28,7 @@ namespace velririo
         /// Buffer and the mapped memory size.
         /// </summary>
         [DllImport("Inklude.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        static extern bool _inklude_writeMemory(System.IntPtr pMem, [MarshalAs(UnmanagedType.LPArray), In] byte[] buffer, uint wroteSoze, uint offSet);
+        static extern bool _inklude_writeMemory(System.IntPtr pMem, [MarshalAs(UnmanagedType.LPArray), In] byte[] buffer, uint writeSize, uint offSet);
 
         [DllImport("Inklude.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         static extern bool _isNewlyWritten(System.IntPtr pMem);

@@ -36,7 +36,7 @@ namespace velririo
         /// returns.
         /// </summary>
         [DllImport("Inklude.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        static extern uint _inklude_tcp_client_receive(System.IntPtr _ptr, [MarshalAs(UnmanagedType.LPArray), Out] byte[] buffer, uint sendSize);
+        static extern uint _inklude_tcp_client_receive(System.IntPtr _ptr, [MarshalAs(UnmanagedType.LPArray), Out] byte[] buffer, uint recvSize);
 
         /// <summary>
         /// Opaque native instance pointer; every method passes it unchanged, and it is never

@@ -272,7 +272,7 @@ namespace velririo
 		[DllImport("Inklude.dll", SetLastError = true)] extern static IntPtr _inklude_createInstance();
 		[DllImport("Inklude.dll", SetLastError = true)] extern static bool _inklude_createMemory(IntPtr pMem, [MarshalAs(UnmanagedType.LPWStr)] string memName, uint memSize);
 		[DllImport("Inklude.dll", SetLastError = true)] extern static bool _inklude_readMemory(IntPtr pMem, byte[] buffer, uint readSize, uint offSet);
-		[DllImport("Inklude.dll", SetLastError = true)] extern static bool _inklude_writeMemory(IntPtr pMem, byte[] buffer, uint wroteSoze, uint offSet);
+		[DllImport("Inklude.dll", SetLastError = true)] extern static bool _inklude_writeMemory(IntPtr pMem, byte[] buffer, uint writeSize, uint offSet);
 		[DllImport("Inklude.dll", SetLastError = true)] extern static bool _isNewlyWritten(IntPtr pMem);
 
 		/// <summary>
