@@ -169,18 +169,18 @@ namespace velririo
 		public void BeginAcceptTcpClient(EndCallback asyncEndCallback)
 		{
 			this.endCallback = asyncEndCallback;
-			this.listener.BeginAcceptTcpClient(new AsyncCallback(this._endCallback), listener);
+			this.listener.BeginAcceptTcpClient(new AsyncCallback(this._endAccept), listener);
 		}
-		private void _endCallback(IAsyncResult result)
+		private void _endAccept(IAsyncResult result)
 		{
 			TcpClient client = this.listener.EndAcceptTcpClient(result);
 
-			uzCTcpClientAsync syncClient = new uzCTcpClientAsync();
-			syncClient.RegisterClient(client);
+			uzCTcpClientAsync asyncClient = new uzCTcpClientAsync();
+			asyncClient.RegisterClient(client);
 
 			// Accepts one connection only; BeginAcceptTcpClient must be called again to take the
 			// next one.
-			this.endCallback(syncClient);
+			this.endCallback(asyncClient);
 		}
 	}
 
