@@ -163,8 +163,7 @@ namespace velririo
 			this.listener.Start();
 
 			IPEndPoint endPoint = (IPEndPoint)this.listener.LocalEndpoint;
-			int nPort = endPoint.Port;
-			return nPort;
+			return endPoint.Port;
 		}
 		public void BeginAcceptTcpClient(EndCallback asyncEndCallback)
 		{
@@ -312,8 +311,7 @@ namespace velririo
 			this.listener.Start();
 
 			IPEndPoint endPoint = (IPEndPoint)this.listener.LocalEndpoint;
-			int nPort = endPoint.Port;
-			return nPort;
+			return endPoint.Port;
 		}
 		public uzCTcpClientSync AcceptTcpClient()
 		{
