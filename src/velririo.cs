@@ -567,9 +567,9 @@ namespace velririo
 		public bool WriteData(String FileName)
 		{
 			FileInfo f = new System.IO.FileInfo(FileName);
-			StreamWriter t = f.CreateText();
+			StreamWriter writer = f.CreateText();
 
-			List<String> tw = new List<string>();
+			List<String> lines = new List<string>();
 			// An empty cell for each row written so far, to start a line that earlier rows left out.
 			string pad = "";
 			// Each stored "row" is written as a column: line 0 holds the names and line i holds
@@ -577,29 +577,29 @@ namespace velririo
 			foreach(String id in this.rowNameList)
 			{
 				int index = 0;
-				while(tw.Count <= index) tw.Add("");
-				tw[index] += id;
-				tw[index] += ", ";
+				while(lines.Count <= index) lines.Add("");
+				lines[index] += id;
+				lines[index] += ", ";
 
-				List<object> rowt = (List<object>)this.rowTable[id];
-				foreach(object o in rowt)
+				List<object> values = (List<object>)this.rowTable[id];
+				foreach(object o in values)
 				{
 					index++;
-					while(tw.Count <= index) tw.Add(pad);
-					tw[index] += (null == o) ? "" : o.ToString();
-					tw[index] += ", ";
+					while(lines.Count <= index) lines.Add(pad);
+					lines[index] += (null == o) ? "" : o.ToString();
+					lines[index] += ", ";
 				}
 				// A row shorter than the others gets empty cells on the lines past its end.
-				while(++index < tw.Count) tw[index] += ", ";
+				while(++index < lines.Count) lines[index] += ", ";
 				pad += ", ";
 			}
 
-			foreach(String s in tw)
+			foreach(String s in lines)
 			{
-				t.WriteLine(s);
+				writer.WriteLine(s);
 			}
 
-			t.Close();
+			writer.Close();
 
 			return true;
 		}
