@@ -14,7 +14,7 @@ namespace velririo.Tests
     static class Loopback
     {
         public const string Address = "127.0.0.1";
-        const int TimeoutMs = 5000;
+        public const int TimeoutMs = 5000;
 
         public static int FreePort()
         {

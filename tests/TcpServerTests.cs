@@ -112,7 +112,7 @@ namespace velririo.Tests
 
             uzCTcpClientAsync client = new uzCTcpClientAsync();
             client.ConnectToServer(Address, port);
-            Assert.True(acceptDone.WaitOne(5000));
+            Assert.True(acceptDone.WaitOne(TimeoutMs));
 
             byte[] buf = new byte[Data.Length];
             ManualResetEvent received = new ManualResetEvent(false);
@@ -121,7 +121,7 @@ namespace velririo.Tests
             client.BeginSend(Data, 0, 2);
             Assert.False(received.WaitOne(200));
             client.BeginSend(Data, 2, Data.Length - 2);
-            Assert.True(received.WaitOne(5000));
+            Assert.True(received.WaitOne(TimeoutMs));
             Assert.Equal(Data, buf);
             Assert.Equal("param", given);
 
@@ -130,13 +130,13 @@ namespace velririo.Tests
             acceptDone.Reset();
             listener.BeginAcceptTcpClient(c => { accepted = (uzCTcpClientAsync)c; acceptDone.Set(); });
             TcpClient peer = new TcpClient(Address, port);
-            Assert.True(acceptDone.WaitOne(5000));
+            Assert.True(acceptDone.WaitOne(TimeoutMs));
             ManualResetEvent nextDone = new ManualResetEvent(false);
             accepted.BeginReceive(buf, 0, buf.Length, p => accepted.BeginReceive(buf, 0, 2, q => nextDone.Set(), null), null);
             peer.GetStream().Write(Data, 0, Data.Length);
             peer.GetStream().Write(Data, 0, 2);
             peer.Close();
-            Assert.True(nextDone.WaitOne(5000));
+            Assert.True(nextDone.WaitOne(TimeoutMs));
             accepted.BeginReceive(buf, 0, buf.Length, p => { }, null);
             AssertNotSpinning();
         }
@@ -156,15 +156,15 @@ namespace velririo.Tests
             System.Threading.Tasks.Task read = System.Threading.Tasks.Task.Run(() => b.Read(buf, 0, buf.Length));
             Thread.Sleep(100);
             a.Write(Data, 2, Data.Length - 2);
-            Assert.True(read.Wait(5000));
+            Assert.True(read.Wait(TimeoutMs));
             Assert.Equal(Data, buf);
 
             byte[] back = new byte[Data.Length];
             ManualResetEvent wrote = new ManualResetEvent(false), readDone = new ManualResetEvent(false);
             a.BeginRead(back, 0, back.Length, ar => readDone.Set());
             b.BeginWrite(buf, 0, buf.Length, ar => wrote.Set());
-            Assert.True(wrote.WaitOne(5000));
-            Assert.True(readDone.WaitOne(5000));
+            Assert.True(wrote.WaitOne(TimeoutMs));
+            Assert.True(readDone.WaitOne(TimeoutMs));
             Assert.Equal(Data, back);
 
             // The peer closes mid-message: Read ends with EndOfStreamException, and BeginRead is
